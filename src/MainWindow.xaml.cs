@@ -325,12 +325,14 @@ namespace QuaviNo
     if (RememberButton.IsChecked == true)
     {
 
+        global::QuaviNo.Properties.Settings.Default.remember = true;
         global::QuaviNo.Properties.Settings.Default.email = EmailTextField.Text;
         global::QuaviNo.Properties.Settings.Default.password = EncryptPlainTextToCipherText(GetPassword()); ;
         global::QuaviNo.Properties.Settings.Default.device_name = ComputerNameTextField.Text;
     }
     else
     {
+        global::QuaviNo.Properties.Settings.Default.remember = false;
         global::QuaviNo.Properties.Settings.Default.email = "";
         global::QuaviNo.Properties.Settings.Default.password = "";
         global::QuaviNo.Properties.Settings.Default.device_name = "";
@@ -478,6 +480,10 @@ namespace QuaviNo
 
     private void catchSpacePreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
+        if (e.Key == Key.Space)
+        {
+            e.Handled = true;
+        }
     }
    }
 }

@@ -57,7 +57,7 @@ namespace QuaviNo.Download
 
                     var content = new FormUrlEncodedContent(requestStrings);
 
-                    responseString = await (await client.PostAsync(@"https://www.vendor.example/Version.aspx", content)).Content.ReadAsStringAsync();
+                    responseString = await (await client.PostAsync(SharedData.Instance.serverURL + "/Version.aspx", content)).Content.ReadAsStringAsync();
                 }
                 catch (Exception ex)
                 {
@@ -98,7 +98,7 @@ namespace QuaviNo.Download
 
                     var content = new FormUrlEncodedContent(requestStrings);
 
-                    responseString = await (await client.PostAsync(@"https://www.vendor.example/Activate/Info", content)).Content.ReadAsStringAsync();
+                    responseString = await (await client.PostAsync(SharedData.Instance.serverURL + "/Activate/Info", content)).Content.ReadAsStringAsync();
                 }
                 catch (Exception ex)
                 {
@@ -136,7 +136,7 @@ namespace QuaviNo.Download
 
                 var content = new FormUrlEncodedContent(requestStrings);
 
-                responseString = await (await client.PostAsync(@"https://www.vendor.example/Activate/Info", content)).Content.ReadAsStringAsync();
+                responseString = await (await client.PostAsync(SharedData.Instance.serverURL + "/Activate/Info", content)).Content.ReadAsStringAsync();
             }
             catch (Exception ex)
             {
