@@ -34,14 +34,24 @@ namespace QuaviNo
             string tempUserDataFolder = Path.Combine(Path.GetTempPath(), "WebView2UserData");
 
             var environmentOptions = new CoreWebView2EnvironmentOptions(
-                additionalBrowserArguments: tempUserDataFolder,
+                additionalBrowserArguments: null,
                 targetCompatibleBrowserVersion: null,
                 customSchemeRegistrations: null
             );
 
             // User data goes under the temp folder rather than beside the executable, so the popup
             // does not need a writable install directory.
-            var environment = await CoreWebView2Environment.CreateAsync(null, tempUserDataFolder, environmentOptions);
+            CoreWebView2Environment environment;
+            try
+            {
+                environment = await CoreWebView2Environment.CreateAsync(null, tempUserDataFolder, environmentOptions);
+            }
+            catch (Exception ex)
+            {
+                // Raised before the completed handler is attached, for example when the runtime is missing.
+                MessageBox.Show($@"Failed to initialize WebView2: {ex}");
+                return;
+            }
 
             // The handler is attached before EnsureCoreWebView2Async so the completion event
             // cannot fire before anyone listens.

@@ -63,7 +63,7 @@ namespace QuaviNo.Tests
             xmlDownloader.downloadSucceded = downloads =>
             {
                 Assert.Single(downloads);
-                downloader.StartProfileDownload(downloads, 0);
+                downloader.StartProfileDownload(downloads, 1);
             };
 
             await xmlDownloader.GetProfileXMLs(new List<int> { 12 });
@@ -108,7 +108,7 @@ namespace QuaviNo.Tests
             Assert.Equal(2, groups!.Count);
 
             var installed = new TaskCompletionSource();
-            DownloaderUntilDone(installed).StartXMLDownload(groups, 1);
+            DownloaderUntilDone(installed).StartXMLDownload(groups, 2);
             await installed.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
             string resourceDir = SharedData.Instance.ResourceDir;
@@ -117,8 +117,27 @@ namespace QuaviNo.Tests
 
             server.files.Clear();
             var skipped = new TaskCompletionSource();
-            DownloaderUntilDone(skipped).StartXMLDownload(groups, 1);
+            DownloaderUntilDone(skipped).StartXMLDownload(groups, 2);
             Assert.True(skipped.Task.IsCompletedSuccessfully);
+
+            server.files["/xml/nitrate.xml"] = Encoding.UTF8.GetBytes("<nitrate version=\"2\"/>");
+            var replaced = new TaskCompletionSource();
+            await DownloaderUntilDone(replaced).DoDownload(groups[0].GetServerURL(2)!, true);
+            await replaced.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("<nitrate version=\"2\"/>", File.ReadAllText(resourceDir + "nitrate.xml"));
+        }
+
+        [Fact]
+        public async Task XmlThatCannotBeInstalledFailsTheDownload()
+        {
+            server.files["/xml/nitrate.xml"] = Encoding.UTF8.GetBytes("<nitrate/>");
+            Directory.Delete(SharedData.Instance.ResourceDir);
+            string? failure = null;
+            var downloader = new Downloader { downloadFailed = message => failure = message };
+
+            await downloader.DoDownload(server.URL + "/xml/nitrate.xml", true);
+
+            Assert.Equal("Download failed.", failure);
         }
 
         [Fact]
@@ -167,9 +186,10 @@ namespace QuaviNo.Tests
         {
             var group = new URLGroup { europeURL = "eu", asiaURL = "asia" };
 
-            Assert.Equal("asia", group.GetServerURL(2));
-            Assert.Equal("eu", group.GetServerURL(0));
-            Assert.Equal("eu", group.GetServerURL(3));
+            Assert.Equal("eu", group.GetServerURL(2));
+            Assert.Equal("asia", group.GetServerURL(3));
+            Assert.Equal("eu", group.GetServerURL(1));
+            Assert.Equal("eu", group.GetServerURL(4));
         }
     }
 }

@@ -190,7 +190,7 @@ namespace QuaviNo.Download
                     }
                     else
                     {
-                        File.Move(outputFileAddress, installPath);
+                        File.Move(outputFileAddress, installPath, true);
                         current.isComplete = true;
                         SetPermissionsForFile(installPath);
                         if (AreDownloadsFinished())
@@ -205,6 +205,7 @@ namespace QuaviNo.Download
                     {
                         Serilog.Log.Logger.Error(ex.Source);
                     }
+                    downloadFailed?.Invoke("Download failed.");
                 }
             }
             catch (Exception ex)
@@ -444,15 +445,15 @@ namespace QuaviNo.Download
                 // Get the current access control list (ACL) of the file
                 var fileSecurity = fileInfo.GetAccessControl();
 
-                // Create an access rule for full control for all users
-                var fullControlRule = new FileSystemAccessRule(
+                // Create an access rule for read access for all users
+                var readAccessRule = new FileSystemAccessRule(
                     "Everyone", // Universal identifier for all users
-                    FileSystemRights.FullControl, // Set up full control
+                    FileSystemRights.ReadAndExecute, // Set up read access only
                     AccessControlType.Allow
                 );
 
                 // Add the access rule to the file's ACL
-                fileSecurity.AddAccessRule(fullControlRule);
+                fileSecurity.AddAccessRule(readAccessRule);
 
                 // Apply the changes to the file
                 fileInfo.SetAccessControl(fileSecurity);
@@ -480,17 +481,17 @@ namespace QuaviNo.Download
                 // Get the current access control list (ACL) of the directory
                 var directorySecurity = dirInfo.GetAccessControl();
 
-                // Create an access rule for full control for all users
-                var fullControlRule = new FileSystemAccessRule(
+                // Create an access rule for read access for all users
+                var readAccessRule = new FileSystemAccessRule(
                     "Everyone", // Universal identifier for all users
-                    FileSystemRights.FullControl, // Set up full control
+                    FileSystemRights.ReadAndExecute, // Set up read access only
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, // Inheritable rights for contained objects
                     PropagationFlags.None, // Propagation flags
                     AccessControlType.Allow
                 );
 
                 // Add the access rule to the directory's ACL
-                directorySecurity.AddAccessRule(fullControlRule);
+                directorySecurity.AddAccessRule(readAccessRule);
 
                 // Apply the changes to the directory
                 dirInfo.SetAccessControl(directorySecurity);

@@ -21,19 +21,19 @@ namespace QuaviNo.Download
         {
             string? url = null;
 
-            if (preferedServerID == 0)
+            if (preferedServerID == 1)
             {
                 url = usaURL;
             }
-            else if (preferedServerID == 1)
+            else if (preferedServerID == 2)
             {
                 url = europeURL;
             }
-            else if (preferedServerID == 2)
+            else if (preferedServerID == 3)
             {
                 url = asiaURL;
             }
-            else if (preferedServerID == 3)
+            else if (preferedServerID == 4)
             {
                 url = australiaURL;
             }

@@ -70,6 +70,10 @@ namespace QuaviNo.Download
                 }
 
                 ReadXML(responseString);
+                if (downloads.Count <= 0)
+                {
+                    return; // ReadXML has reported the failure
+                }
             }
 
             if (downloads.Count > 0)
@@ -111,6 +115,10 @@ namespace QuaviNo.Download
                 }
 
                 ReadXML(responseString);
+                if (downloads.Count <= 0)
+                {
+                    return; // ReadXML has reported the failure
+                }
             }
 
             if (downloads.Count > 0)
@@ -355,6 +363,7 @@ namespace QuaviNo.Download
             catch (Exception ex)
             {
                 Serilog.Log.Logger.Error("Invalid data recieved from server: " + xml + " " + ex);
+                downloads!.Clear(); // one bad reply fails the whole job
             }
 
             Serilog.Log.Logger.Information("XML parser found " + downloads!.Count + " downloads");
