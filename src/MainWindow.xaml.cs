@@ -40,9 +40,9 @@ namespace QuaviNo
         switch (data.appMode) {
         case SharedData.AppMode.REGISTRATION:
 
-            if(global::QuaviNo.Properties.Settings.Default.remember)
+            if(Properties.Settings.Default.remember)
             {
-                EmailTextField.Text = global::QuaviNo.Properties.Settings.Default.email;
+                EmailTextField.Text = Properties.Settings.Default.email;
                 try
                 {
                     // A stored password that cannot be decrypted is ignored and the field stays
@@ -59,7 +59,7 @@ namespace QuaviNo
                 var deviceName = Properties.Settings.Default.device_name;
                 // Either stored setting can be empty, because unchecking Remember saves empty
                 // strings. Here an empty stored name falls back to the host name.
-                ComputerNameTextField.Text = !deviceName.Equals("") ? Properties.Settings.Default.device_name : Dns.GetHostName();
+                ComputerNameTextField.Text = !deviceName.Equals("") ? deviceName : Dns.GetHostName();
 
                 RememberButton.IsChecked = true;
 
@@ -325,20 +325,20 @@ namespace QuaviNo
     if (RememberButton.IsChecked == true)
     {
 
-        global::QuaviNo.Properties.Settings.Default.remember = true;
-        global::QuaviNo.Properties.Settings.Default.email = EmailTextField.Text;
-        global::QuaviNo.Properties.Settings.Default.password = EncryptPlainTextToCipherText(GetPassword()); ;
-        global::QuaviNo.Properties.Settings.Default.device_name = ComputerNameTextField.Text;
+        Properties.Settings.Default.remember = true;
+        Properties.Settings.Default.email = EmailTextField.Text;
+        Properties.Settings.Default.password = EncryptPlainTextToCipherText(GetPassword());
+        Properties.Settings.Default.device_name = ComputerNameTextField.Text;
     }
     else
     {
-        global::QuaviNo.Properties.Settings.Default.remember = false;
-        global::QuaviNo.Properties.Settings.Default.email = "";
-        global::QuaviNo.Properties.Settings.Default.password = "";
-        global::QuaviNo.Properties.Settings.Default.device_name = "";
+        Properties.Settings.Default.remember = false;
+        Properties.Settings.Default.email = "";
+        Properties.Settings.Default.password = "";
+        Properties.Settings.Default.device_name = "";
     }
 
-    global::QuaviNo.Properties.Settings.Default.Save();
+    Properties.Settings.Default.Save();
 
     wa.regEmail = EmailTextField.Text;
     wa.regPassword = GetPassword();
