@@ -15,12 +15,12 @@ namespace QuaviNo.Download
 
         public bool isComplete;
 
-        public CancellationTokenSource? cancellationToken;
+        public CancellationTokenSource? cancellationTokenSource;
 
         public delegate void ProgressRefresh();
         public ProgressRefresh? progressRefresh;
 
-        public DownloadInfo(string url, string downloadFilename, string installPath, CancellationTokenSource cancellationToken, bool isXML)
+        public DownloadInfo(string url, string downloadFilename, string installPath, CancellationTokenSource cancellationTokenSource, bool isXML)
         {
             progress = 0;
 
@@ -30,7 +30,7 @@ namespace QuaviNo.Download
             this.isXML = isXML;
             this.isComplete = false;
 
-            this.cancellationToken = cancellationToken;
+            this.cancellationTokenSource = cancellationTokenSource;
         }
 
         public void UpdateProgress(float newProgress)

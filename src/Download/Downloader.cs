@@ -95,7 +95,7 @@ namespace QuaviNo.Download
 
                 foreach (var item in stopDownloads)
                 {
-                    item.cancellationToken.Cancel();
+                    item.cancellationTokenSource.Cancel();
                     DownloadInfoArray.Remove(item);
                 }
             }
@@ -241,15 +241,15 @@ namespace QuaviNo.Download
                     else
                     {
                         // Files within the known folder are collated one level higher
-                        foreach (string fileName in Directory.EnumerateFiles(folder))
+                        foreach (string filePath in Directory.EnumerateFiles(folder))
                         {
-                            string filename = Path.GetFileName(fileName);
+                            string filename = Path.GetFileName(filePath);
                             string destinationPath = Path.Combine(extractionPath, filename);
                             if (File.Exists(destinationPath))
                             {
                                 File.Delete(destinationPath);
                             }
-                            File.Move(fileName, destinationPath);
+                            File.Move(filePath, destinationPath);
                         }
                         Directory.Delete(folder);
                     }

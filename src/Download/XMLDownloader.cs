@@ -41,7 +41,7 @@ namespace QuaviNo.Download
 
                 try
                 {
-                    string macAddress = Downloader.GetMacAddresses() ?? "placeholder";
+                    string macAddress = Downloader.GetMacAddresses();
 
                     Serilog.Log.Logger.Information("hex MAC: " + macAddress);
 
@@ -82,13 +82,13 @@ namespace QuaviNo.Download
             }
         }
 
-        public async Task GetPackXMLs(List<int> profileIDs)
+        public async Task GetPackXMLs(List<int> packIDs)
         {
             Serilog.Log.Logger.Information("Pack POST!");
             parserMode = ParserMode.PACK;
             downloads = new List<URLGroup>();
 
-            foreach (int profileID in profileIDs)
+            foreach (int packID in packIDs)
             {
                 string? responseString;
 
@@ -97,7 +97,7 @@ namespace QuaviNo.Download
                     var requestStrings = new Dictionary<string, string>
                         {
                             {"event_name", "PACK_DOWNLOAD"},
-                            {"event_data", profileID.ToString()}
+                            {"event_data", packID.ToString()}
                         };
 
                     var content = new FormUrlEncodedContent(requestStrings);
